@@ -1,0 +1,17 @@
+using System.Windows;
+using System.Windows.Threading;
+
+namespace Nortatro.Client;
+
+public partial class App : System.Windows.Application
+{
+    protected override void OnStartup(StartupEventArgs e)
+    {
+        base.OnStartup(e);
+        DispatcherUnhandledException += static (_, args) =>
+        {
+            MessageBox.Show(args.Exception.Message, Localization.ErrorTitle, MessageBoxButton.OK, MessageBoxImage.Error);
+            args.Handled = true;
+        };
+    }
+}
