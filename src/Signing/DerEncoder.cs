@@ -1,3 +1,4 @@
+using System.Formats.Asn1;
 using System.Security.Cryptography;
 
 namespace Nortatro.Client.Signing;
@@ -29,6 +30,13 @@ internal static partial class DerEncoder
 
     public static byte[] Explicit(int tag, byte[] content) => Tagged((byte)(0xA0 | tag), content);
     public static byte[] Implicit(int tag, byte[] content) => Tagged((byte)(0x80 | tag), content);
+
+    public static byte[] ObjectIdentifier(string oid)
+    {
+        var writer = new AsnWriter(AsnEncodingRules.DER);
+        writer.WriteObjectIdentifier(oid);
+        return writer.Encode();
+    }
 
     public static byte[] AlgorithmIdentifier(string oid, bool includeNullParameter = true) =>
         includeNullParameter
