@@ -25,7 +25,7 @@ public partial class MainWindow : Window
 
     private void OnBrowseKeystore(object sender, RoutedEventArgs e)
     {
-        var dialog = new OpenFileDialog { Filter = "Keystore (*.jks;*.keystore;*.p12;*.pfx)|*.jks;*.keystore;*.p12;*.pfx" };
+        var dialog = new OpenFileDialog { Filter = $"{Localization.Keystore} (*.jks;*.keystore;*.p12;*.pfx)|*.jks;*.keystore;*.p12;*.pfx" };
         if (dialog.ShowDialog(this) == true)
         {
             keystorePath = dialog.FileName;
