@@ -1,5 +1,3 @@
-using System.IO.Compression;
-
 namespace Nortatro.Client.Signing;
 
 internal sealed class JksPrivateKeyEntry
