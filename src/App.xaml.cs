@@ -3,7 +3,7 @@ using System.Windows.Threading;
 
 namespace Nortatro.Client;
 
-public partial class App : System.Windows.Application
+public partial class App : Application
 {
     protected override void OnStartup(StartupEventArgs e)
     {

@@ -163,7 +163,7 @@ internal static partial class JksKeyStore
         }
         var stored = content.AsSpan(dataEnd, 20);
 
-        var hash = System.Security.Cryptography.IncrementalHash.CreateHash(HashAlgorithmName.SHA1);
+        var hash = IncrementalHash.CreateHash(HashAlgorithmName.SHA1);
         hash.AppendData(ToUtf16BigEndian(password));
         hash.AppendData(IntegritySalt);
         hash.AppendData(content.AsSpan(0, dataEnd));
