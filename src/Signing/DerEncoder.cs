@@ -2,7 +2,7 @@ using System.Formats.Asn1;
 
 namespace Nortatro.Client.Signing;
 
-internal static partial class DerEncoder
+internal static class DerEncoder
 {
     public static byte[] Sequence(params byte[][] parts) => Tagged(0x30, Concat(parts));
     public static byte[] Set(params byte[][] parts) => Tagged(0x31, Concat(parts));
